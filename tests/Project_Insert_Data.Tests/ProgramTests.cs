@@ -264,7 +264,7 @@ namespace Project_Insert_Data.Tests
             using (Bitmap image = new Bitmap(stamped))
             {
                 Assert.Equal(new Size(1280, 720), image.Size);
-                Assert.True(WhitePixels(image, new Rectangle(600, 30, 680, 30)) > 0, "speed drawn after the position");
+                Assert.True(WhitePixels(image, new Rectangle(700, 30, 580, 30)) > 0, "speed drawn after the position");
                 Assert.True(WhitePixels(image, new Rectangle(50, 80, 400, 30)) > 0, "driver line drawn");
             }
         }
@@ -314,7 +314,7 @@ namespace Project_Insert_Data.Tests
             {
                 Assert.Equal(new Size(1280, 720), image.Size);
                 Assert.True(WhitePixels(image, new Rectangle(50, 30, 300, 30)) > 0, "vehicle and time drawn");
-                Assert.Equal(0, WhitePixels(image, new Rectangle(600, 30, 680, 30)));
+                Assert.Equal(0, WhitePixels(image, new Rectangle(700, 30, 580, 30)));
                 Assert.Equal(0, WhitePixels(image, new Rectangle(50, 80, 400, 30)));
             }
         }
