@@ -55,6 +55,17 @@ namespace Project_Insert_Data
                     // listDevice_temp.
                     getDevice();
                     Console.WriteLine("Load device");
+                    // The prune matches against the list just loaded. An empty list means the load
+                    // failed or returned no rows, and no folder is deleted on this pass.
+                    if (listDevice_temp.Count > 0)
+                    {
+                        listDevice = listDevice_temp;
+                    }
+                    else
+                    {
+                        Thread.Sleep(180000);
+                        continue;
+                    }
                     string path = AppDomain.CurrentDomain.BaseDirectory;
                     DirectoryInfo di = new DirectoryInfo(path);
                     DirectoryInfo[] diar1 = di.GetDirectories();
@@ -167,15 +178,17 @@ namespace Project_Insert_Data
                                             {
                                                 if (!lastFile.CreationTime.Equals(listDevice[i].DateSave_Img))
                                                 {
-                                                    // The file name is escaped for MySQL. The time uses
-                                                    // the MySQL datetime text form yyyy-MM-dd HH:mm:ss.
-                                                    sql += "update tblcamera_opt op set op.DateSave_Img = '" + lastFile.CreationTime.ToString("yyyy-MM-dd HH:mm:ss") + "', op.lastname= '" + MySqlHelper.EscapeString(lastFile.Name)
-                                                        + "' where op.DeviceID =" + listDevice[i].DeviceID.ToString() + "; ";
-
                                                     // setText renames the file to *_edited.jpg. The next
                                                     // pass then finds that name and leaves it unstamped,
-                                                    // because of the "edited" check.
+                                                    // because of the "edited" check. The name recorded is
+                                                    // the one the file has on disk after it.
                                                     setText(listDevice[i], lastFile, textdate);
+                                                    string lastname = File.Exists(lastFile.FullName) ? lastFile.Name : lastFile.Name.Replace(".jpg", "_edited.jpg");
+
+                                                    // The file name is escaped for MySQL. The time uses
+                                                    // the MySQL datetime text form yyyy-MM-dd HH:mm:ss.
+                                                    sql += "update tblcamera_opt op set op.DateSave_Img = '" + lastFile.CreationTime.ToString("yyyy-MM-dd HH:mm:ss") + "', op.lastname= '" + MySqlHelper.EscapeString(lastname)
+                                                        + "' where op.DeviceID =" + listDevice[i].DeviceID.ToString() + "; ";
                                                 }
                                             }
 
@@ -197,7 +210,8 @@ namespace Project_Insert_Data
                     if (sql.Length > 0)
                     {
                         string ConnectionStringKHNDB4 = ConfigurationManager.ConnectionStrings["khndb4_t"].ConnectionString;
-                        user_sv = new Services_khndb4(ConnectionStringKHNDB4);
+                        // A connection of this thread's own: Main's getDevice uses the shared user_sv.
+                        Services_khndb4 user_sv = new Services_khndb4(ConnectionStringKHNDB4);
                         user_sv.update_datesave_video_img(sql);
                         user_sv.closeConnect();
                         sql = "";
@@ -205,7 +219,7 @@ namespace Project_Insert_Data
                     Console.WriteLine($"Wait 20s when end for devices (process_checkNew_File_)");
                     Thread.Sleep(60000);
                 }
-                catch (IndexOutOfRangeException ex)
+                catch (Exception ex)
                 {
                     Console.WriteLine("Err process_checkNew_File_: " + ex.Message);
                     Thread.Sleep(60000);
@@ -388,7 +402,6 @@ namespace Project_Insert_Data
                     // hourly sleep in the else branch.
                     if (!time_now.Date.Equals(dateDelta.Date))
                     {
-                        dateDelta = time_now;
                         string path = "";
                         if (listDevice_temp.Count > 0)
                         {
@@ -399,6 +412,8 @@ namespace Project_Insert_Data
                             Thread.Sleep(20000);
                             continue;
                         }
+                        // The day counts as done only once a device list is at hand.
+                        dateDelta = time_now;
                         for (int i = 0; i < listDevice.Count; i++)
                         {
                             listDate = new List<string>();
@@ -534,6 +549,7 @@ namespace Project_Insert_Data
                                         DirectoryInfo di = new DirectoryInfo(path);
                                         List<FileInfo> allfiles = di.GetFiles("*.avi").ToList();
                                         int files_cnt = allfiles.Count();
+                                        List<Thread> folderThreads = new List<Thread>();
                                         if (files_cnt < 1)
                                         {
                                             Console.WriteLine("No File Backup for imei: " + listDevice[i].Imei);
@@ -563,41 +579,47 @@ namespace Project_Insert_Data
                                                     continue;
                                                 }
                                                 fileName = allfiles[iFile].FullName;
-                                                index = workingCounter;
-                                                // Waits for a free worker slot. Both convert loops
-                                                // share th, workingCounter and workingLimit (5), so
-                                                // together they never start more than five
-                                                // ProcessFile threads at once.
-                                                while (workingCounter == workingLimit)
+                                                // One convert loop at a time takes a slot, so the two
+                                                // never pass the wait together or start in the same slot.
+                                                lock (th)
                                                 {
-                                                    Thread.Sleep(100);
-                                                }
-                                                if (workingCounter != workingLimit)
-                                                {
-                                                    // Takes the first slot that was never used or whose
-                                                    // thread has stopped. If none qualifies, index keeps
-                                                    // the workingCounter value read before the wait.
-                                                    for (int j = 0; j < workingLimit; j++)
+                                                    index = workingCounter;
+                                                    // Waits for a free worker slot. Both convert loops
+                                                    // share th, workingCounter and workingLimit (5), so
+                                                    // together they never start more than five
+                                                    // ProcessFile threads at once.
+                                                    while (workingCounter == workingLimit)
                                                     {
-                                                        if (th[j] != null)
+                                                        Thread.Sleep(100);
+                                                    }
+                                                    if (workingCounter != workingLimit)
+                                                    {
+                                                        // Takes the first slot that was never used or whose
+                                                        // thread has stopped. If none qualifies, index keeps
+                                                        // the workingCounter value read before the wait.
+                                                        for (int j = 0; j < workingLimit; j++)
                                                         {
-                                                            if (th[j].ThreadState == ThreadState.Stopped)
+                                                            if (th[j] != null)
+                                                            {
+                                                                if (th[j].ThreadState == ThreadState.Stopped)
+                                                                {
+                                                                    index = j;
+                                                                    break;
+                                                                }
+                                                            }
+                                                            else
                                                             {
                                                                 index = j;
                                                                 break;
                                                             }
                                                         }
-                                                        else
-                                                        {
-                                                            index = j;
-                                                            break;
-                                                        }
                                                     }
+                                                    ParameterizedThreadStart operations = new ParameterizedThreadStart(ProcessFile);
+                                                    th[index] = new Thread(operations);
+                                                    th[index].Start(allfiles[iFile]);
+                                                    folderThreads.Add(th[index]);
+                                                    Interlocked.Increment(ref workingCounter);
                                                 }
-                                                ParameterizedThreadStart operations = new ParameterizedThreadStart(ProcessFile);
-                                                th[index] = new Thread(operations);
-                                                th[index].Start(allfiles[iFile]);
-                                                workingCounter++;
                                             }
                                             catch (Exception ex)
                                             {
@@ -616,10 +638,9 @@ namespace Project_Insert_Data
                                                 break;
                                             }
                                         }
-                                        // Uses the same shared, ever-growing processedCounter as
-                                        // the daily loop, so this waits only until the running
-                                        // total reaches this folder's files_cnt.
-                                        while (processedCounter < files_cnt)
+                                        // Waits until every conversion started for this folder has
+                                        // ended, so the next pass lists no clip still converting.
+                                        while (folderThreads.Any(t => t.IsAlive))
                                         {
                                             Thread.Sleep(100);
                                         }
@@ -686,6 +707,7 @@ namespace Project_Insert_Data
                                     DirectoryInfo di = new DirectoryInfo(path);
                                     List<FileInfo> allfiles = di.GetFiles("*.avi").ToList();
                                     int files_cnt = allfiles.Count();
+                                    List<Thread> folderThreads = new List<Thread>();
                                     if (files_cnt < 1)
                                     {
                                         Console.WriteLine("No File for imei: " + listDevice[i].Imei);
@@ -717,37 +739,43 @@ namespace Project_Insert_Data
                                                 continue;
                                             }
                                             fileName = allfiles[iFile].FullName;
-                                            index = workingCounter;
-                                            while (workingCounter == workingLimit)
+                                            // One convert loop at a time takes a slot, so the two
+                                            // never pass the wait together or start in the same slot.
+                                            lock (th)
                                             {
-                                                Thread.Sleep(100);
-                                            }
-                                            if (workingCounter != workingLimit)
-                                            {
-                                                // Takes the first slot that was never used or whose
-                                                // thread has stopped. If none qualifies, index keeps
-                                                // the workingCounter value read before the wait.
-                                                for (int j = 0; j < workingLimit; j++)
+                                                index = workingCounter;
+                                                while (workingCounter == workingLimit)
                                                 {
-                                                    if (th[j] != null)
+                                                    Thread.Sleep(100);
+                                                }
+                                                if (workingCounter != workingLimit)
+                                                {
+                                                    // Takes the first slot that was never used or whose
+                                                    // thread has stopped. If none qualifies, index keeps
+                                                    // the workingCounter value read before the wait.
+                                                    for (int j = 0; j < workingLimit; j++)
                                                     {
-                                                        if (th[j].ThreadState == ThreadState.Stopped)
+                                                        if (th[j] != null)
+                                                        {
+                                                            if (th[j].ThreadState == ThreadState.Stopped)
+                                                            {
+                                                                index = j;
+                                                                break;
+                                                            }
+                                                        }
+                                                        else
                                                         {
                                                             index = j;
                                                             break;
                                                         }
                                                     }
-                                                    else
-                                                    {
-                                                        index = j;
-                                                        break;
-                                                    }
                                                 }
+                                                ParameterizedThreadStart operations = new ParameterizedThreadStart(ProcessFile);
+                                                th[index] = new Thread(operations);
+                                                th[index].Start(allfiles[iFile]);
+                                                folderThreads.Add(th[index]);
+                                                Interlocked.Increment(ref workingCounter);
                                             }
-                                            ParameterizedThreadStart operations = new ParameterizedThreadStart(ProcessFile);
-                                            th[index] = new Thread(operations);
-                                            th[index].Start(allfiles[iFile]);
-                                            workingCounter++;
                                         }
                                         catch (Exception ex)
                                         {
@@ -766,12 +794,9 @@ namespace Project_Insert_Data
                                             break;
                                         }
                                     }
-                                    // processedCounter only ever grows in this code and is shared
-                                    // by both convert loops. It counts every file finished since
-                                    // the program started, not just this folder's files_cnt, so
-                                    // this wait returns as soon as the running total reaches
-                                    // files_cnt.
-                                    while (processedCounter < files_cnt)
+                                    // Waits until every conversion started for this folder has
+                                    // ended, so the next pass lists no clip still converting.
+                                    while (folderThreads.Any(t => t.IsAlive))
                                     {
                                         Thread.Sleep(100);
                                     }
@@ -823,7 +848,7 @@ namespace Project_Insert_Data
             }
             catch (Exception ex)
             {
-                string text = ex.Message;
+                Console.WriteLine("Convert err: " + fileAVI + " " + ex.Message);
             }
             finally
             {

@@ -18,10 +18,14 @@ namespace Project_Insert_Data.Tests
     public class ProgramFixture : IDisposable
     {
         /// <summary>
-        /// Imei, VehicleNumber, namedriver, driverid of each case's device; DeviceID is 9001 on.
+        /// Imei, VehicleNumber, namedriver, driverid of each case's device; DeviceID is 9001 on. The
+        /// convert loops take them in this order: first a folder with no clip left to convert, then
+        /// one whose clip fails.
         /// </summary>
         public static readonly string[][] Devices =
         {
+            new[] { "TEST_ERR", "29A-00008", null, null },
+            new[] { "TEST_BADCLIP", "29A-00009", null, null },
             new[] { "TEST_CONVERT", "29A-00001", null, null },
             new[] { "TEST_BACKUP", "29A-00002", null, null },
             new[] { "TEST_RECORD", "29A-00003", null, null },
@@ -29,8 +33,6 @@ namespace Project_Insert_Data.Tests
             new[] { "TEST_NOPOS", "29A-00005", null, null },
             new[] { "DVR_TEST", "29A-00006", null, null },
             new[] { "TEST_RETAIN", "29A-00007", null, null },
-            new[] { "TEST_ERR", "29A-00008", null, null },
-            new[] { "TEST_BADCLIP", "29A-00009", null, null },
         };
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "Project_Insert_Data-" + Guid.NewGuid().ToString("N"));
         public readonly string Today = DateTime.Now.ToString("yyyyMMdd");
@@ -54,7 +56,7 @@ namespace Project_Insert_Data.Tests
 
             string clip = Path.Combine(Folder("TEST_CONVERT", "Video", Today), "clip.avi");
             Ffmpeg("-f lavfi -i testsrc=duration=1:size=320x240:rate=10 \"" + clip + "\"");
-            File.Copy(clip, Path.Combine(Folder("TEST_BACKUP", "Backup", "Video", "20260101"), "clip.avi"));
+            File.Copy(clip, Path.Combine(Folder("TEST_BACKUP", "Backup", "Video", "20260101"), "backup.avi"));
 
             string video = Folder("TEST_RECORD", "Video", Today);
             string image = Folder("TEST_RECORD", "Image", Today);
@@ -79,9 +81,11 @@ namespace Project_Insert_Data.Tests
             Folder("TEST_RETAIN", "Image", DateTime.Now.AddDays(-15).ToString("yyyyMMdd"));
             Folder("TEST_RETAIN", "Image", DateTime.Now.AddDays(-16).ToString("yyyyMMdd"));
 
-            string small = Path.Combine(Folder("TEST_ERR", "Video", Today), "small.avi");
-            File.WriteAllText(small, "too small");
-            File.SetLastWriteTime(small, DateTime.Now.AddMinutes(-20));
+            foreach (string small in new[] { Path.Combine(Folder("TEST_ERR", "Video", Today), "small.avi"), Path.Combine(Folder("TEST_ERR", "Backup", "Video", "20260101"), "small.avi") })
+            {
+                File.WriteAllText(small, "too small");
+                File.SetLastWriteTime(small, DateTime.Now.AddMinutes(-20));
+            }
             File.WriteAllText(Path.Combine(Folder("TEST_BADCLIP", "Video", Today), "unreadable.avi"), "not a clip");
 
             Directory.CreateDirectory(Path.Combine(Dir, "Source"));
@@ -95,12 +99,20 @@ namespace Project_Insert_Data.Tests
                     new MySqlParameter("@name", Devices[i][2]), new MySqlParameter("@driverid", Devices[i][3]));
             }
 
+            program = Start(Dir, output);
+        }
+
+        /// <summary>
+        /// Starts the program in its folder as the README does; each line it prints goes into output.
+        /// </summary>
+        public static Process Start(string dir, List<string> output)
+        {
             ProcessStartInfo startInfo = new ProcessStartInfo("mono", "Project_Insert_Data.exe");
-            startInfo.WorkingDirectory = Dir;
+            startInfo.WorkingDirectory = dir;
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-            program = new Process { StartInfo = startInfo };
+            Process program = new Process { StartInfo = startInfo };
             program.OutputDataReceived += (sender, e) =>
             {
                 if (e.Data != null)
@@ -108,6 +120,7 @@ namespace Project_Insert_Data.Tests
             };
             program.Start();
             program.BeginOutputReadLine();
+            return program;
         }
 
         /// <summary>
@@ -233,16 +246,22 @@ namespace Project_Insert_Data.Tests
         public void TodaysClip_BecomesMp4()
         {
             string folder = fixture.Folder("TEST_CONVERT", "Video", fixture.Today);
-            Assert.True(ProgramFixture.WaitFor(() => !File.Exists(Path.Combine(folder, "clip.avi"))));
+            Assert.True(ProgramFixture.WaitFor(() => fixture.Output().Any(line => line.StartsWith("Convert successfull file: clip.avi"))));
+            Assert.False(File.Exists(Path.Combine(folder, "clip.avi")));
             Assert.True(new FileInfo(Path.Combine(folder, "clip.mp4")).Length > 0);
+
+            // The folders of TEST_ERR and TEST_BADCLIP are done before it; this one only once its
+            // clip is.
+            List<string> output = fixture.Output();
+            Assert.Equal(2, output.Take(output.FindIndex(line => line.StartsWith("Convert successfull file: clip.avi"))).Count(line => line == "Work completed!"));
         }
 
         [Fact]
         public void BackupClip_BecomesMp4()
         {
             string folder = fixture.Folder("TEST_BACKUP", "Backup", "Video", "20260101");
-            Assert.True(ProgramFixture.WaitFor(() => !File.Exists(Path.Combine(folder, "clip.avi"))));
-            Assert.True(new FileInfo(Path.Combine(folder, "clip.mp4")).Length > 0);
+            Assert.True(ProgramFixture.WaitFor(() => !File.Exists(Path.Combine(folder, "backup.avi"))));
+            Assert.True(new FileInfo(Path.Combine(folder, "backup.mp4")).Length > 0);
         }
 
         [Fact]
@@ -287,6 +306,28 @@ namespace Project_Insert_Data.Tests
             Assert.True(ProgramFixture.WaitFor(() => !Directory.Exists(Path.Combine(fixture.Dir, "Stray"))));
             Assert.True(Directory.Exists(Path.Combine(fixture.Dir, "Source")));
             Assert.True(Directory.Exists(Path.Combine(fixture.Dir, "TEST_RETAIN")));
+
+            // A copy that reaches no database loads no device and deletes no folder.
+            string dir = fixture.Dir + "-nodb";
+            Directory.CreateDirectory(Path.Combine(dir, "TEST_CONVERT"));
+            foreach (string file in Directory.GetFiles(fixture.Dir))
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            string config = Path.Combine(dir, "Project_Insert_Data.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("port=3306", "port=1"));
+            List<string> output = new List<string>();
+            Process program = ProgramFixture.Start(dir, output);
+            try
+            {
+                Assert.True(ProgramFixture.WaitFor(() => { lock (output) return output.Contains("Load device"); }));
+                Thread.Sleep(1000);
+                Assert.True(Directory.Exists(Path.Combine(dir, "TEST_CONVERT")));
+            }
+            finally
+            {
+                program.Kill();
+                program.WaitForExit();
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
