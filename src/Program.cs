@@ -31,22 +31,14 @@ namespace Project_Insert_Data
         {
             Console.WriteLine("Start App");          
             getDevice();
-            ParameterizedThreadStart operations = new ParameterizedThreadStart(process_Convert_File_);
-            object streamType1 = new object();
-            process_Convert_File = new Thread(operations);
-            process_Convert_File.Start(streamType1);
-            operations = new ParameterizedThreadStart(process_Convert_File_Bakup);
-            streamType1 = new object();
-            process_Convert_File_backup = new Thread(operations);
-            process_Convert_File_backup.Start(streamType1);
-            operations = new ParameterizedThreadStart(process_Delete_File);
-            streamType1 = new object();
-            process_Delete_File_ = new Thread(operations);
-            process_Delete_File_.Start(streamType1);
-            operations = new ParameterizedThreadStart(process_checkNew_File_);
-            streamType1 = new object();
-            process_checkNew_File = new Thread(operations);
-            process_checkNew_File.Start(streamType1);
+            process_Convert_File = new Thread(process_Convert_File_);
+            process_Convert_File.Start();
+            process_Convert_File_backup = new Thread(process_Convert_File_Backup);
+            process_Convert_File_backup.Start();
+            process_Delete_File_ = new Thread(process_Delete_File);
+            process_Delete_File_.Start();
+            process_checkNew_File = new Thread(process_checkNew_File_);
+            process_checkNew_File.Start();
             while (true)
             {
                 try
@@ -68,8 +60,8 @@ namespace Project_Insert_Data
                     }
                     string path = AppDomain.CurrentDomain.BaseDirectory;
                     DirectoryInfo di = new DirectoryInfo(path);
-                    DirectoryInfo[] diar1 = di.GetDirectories();
-                    foreach (DirectoryInfo dri in diar1)
+                    DirectoryInfo[] diar = di.GetDirectories();
+                    foreach (DirectoryInfo dri in diar)
                     {
                         // Folders in the base directory are matched to devices by Imei. Source and
                         // UpdateCode are kept. Every other unmatched folder is deleted with all
@@ -503,7 +495,7 @@ namespace Project_Insert_Data
         /// <summary>
         /// Converts AVI clips in every Backup\Video day folder of each device.
         /// </summary>
-        private static void process_Convert_File_Bakup(object obj)
+        private static void process_Convert_File_Backup(object obj)
         {
             while (true)
             {
