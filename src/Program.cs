@@ -360,15 +360,14 @@ namespace Project_Insert_Data
             try
             {
                 Console.WriteLine(DateTime.Now.ToString() + " recieved: " + filename_ + " thread count is: ");
-                string fileName_ = @"B:\NetCamCenter\video.1\20210426_01\ASF\test.mp4";
+                string fileMP4 = @"B:\NetCamCenter\video.1\20210426_01\ASF\test.mp4";
                 var ffMpeg = new NReco.VideoConverter.FFMpegConverter();
-                ffMpeg.ConvertMedia(@"B:\NetCamCenter\video.1\20210426_01\ASF\1_04-26-2021-11_02_24_h264.asf", fileName_, "mp4");
+                ffMpeg.ConvertMedia(@"B:\NetCamCenter\video.1\20210426_01\ASF\1_04-26-2021-11_02_24_h264.asf", fileMP4, "mp4");
                 Console.WriteLine("Convert successfull");
                 Thread.Sleep(2000);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string text = ex.Message;
             }
             finally
             {
@@ -499,10 +498,8 @@ namespace Project_Insert_Data
         {
             while (true)
             {
-                string fileName = "";
                 try
                 {
-                    var pathFile = ConfigurationManager.AppSettings["pathFile"];
                     //get path
                     string path = AppDomain.CurrentDomain.BaseDirectory;
                     string textdate = DateTime.Now.ToString("yyyyMMdd");
@@ -570,7 +567,6 @@ namespace Project_Insert_Data
                                                     allfiles[iFile].MoveTo(allfiles[iFile].FullName.Replace(".avi", ".Err"));
                                                     continue;
                                                 }
-                                                fileName = allfiles[iFile].FullName;
                                                 // One convert loop at a time takes a slot, so the two
                                                 // never pass the wait together or start in the same slot.
                                                 lock (th)
@@ -663,10 +659,8 @@ namespace Project_Insert_Data
         {
             while (true)
             {
-                string fileName = "";
                 try
                 {
-                    var pathFile = ConfigurationManager.AppSettings["pathFile"];
                     //get path
                     string path = AppDomain.CurrentDomain.BaseDirectory;
                     string textdate = DateTime.Now.ToString("yyyyMMdd");
@@ -730,7 +724,6 @@ namespace Project_Insert_Data
                                                 allfiles[iFile].MoveTo(allfiles[iFile].FullName.Replace(".avi", ".Err"));
                                                 continue;
                                             }
-                                            fileName = allfiles[iFile].FullName;
                                             // One convert loop at a time takes a slot, so the two
                                             // never pass the wait together or start in the same slot.
                                             lock (th)
@@ -819,7 +812,6 @@ namespace Project_Insert_Data
         {
 
             var file = (FileInfo)filename_;
-            string tempFIle = file.FullName;
             string fileAVI = file.FullName;
             try
             {
@@ -828,9 +820,9 @@ namespace Project_Insert_Data
                 {
                     // The mp4 is written beside the source. Replace changes every ".avi" in the
                     // name.
-                    string fileName_ = file.DirectoryName + "\\" + file.Name.Replace(".avi", ".mp4");
+                    string fileMP4 = file.DirectoryName + "\\" + file.Name.Replace(".avi", ".mp4");
                     var ffMpeg = new NReco.VideoConverter.FFMpegConverter();
-                    ffMpeg.ConvertMedia(fileAVI, fileName_, "mp4");
+                    ffMpeg.ConvertMedia(fileAVI, fileMP4, "mp4");
                     // The AVI is deleted only after conversion returns. If conversion throws, the
                     // AVI stays and a later pass tries it again.
                     File.Delete(fileAVI);
