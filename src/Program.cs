@@ -222,13 +222,13 @@ namespace Project_Insert_Data
         /// Draws time, position, speed and driver text onto the snapshot and saves it in place.
         /// Every failure is swallowed.
         /// </summary>
-        private static void setText(Models.tblcamera_opt devcie, FileInfo fileItem, string date_)
+        private static void setText(Models.tblcamera_opt device, FileInfo fileItem, string date_)
         {
             try
             {
                 string filename = fileItem.Name;
-                string imei = devcie.Imei;
-                string vehicleNumber = devcie.VehicleNumber;
+                string imei = device.Imei;
+                string vehicleNumber = device.VehicleNumber;
                 // Devices whose Imei starts with "DVR" and files already stamped are left as they
                 // are.
                 if (imei.StartsWith("DVR") || filename.Contains("edited"))
@@ -246,16 +246,14 @@ namespace Project_Insert_Data
                 _obj_data._lat = txtOnFrame.Length > 2 ? txtOnFrame[2] : "";
                 _obj_data._long = txtOnFrame.Length > 3 ? txtOnFrame[3] : "";
                 _obj_data._speed = txtOnFrame.Length > 4 ? txtOnFrame[4] : "";
-                _obj_data._namedriver = devcie.namedriver;
-                _obj_data._driverid = devcie.driverid;
+                _obj_data._namedriver = device.namedriver;
+                _obj_data._driverid = device.driverid;
 
                 Image image = Image.FromFile(fileItem.FullName);
                 Point loc = new Point(50, 30);
                 Point locdriver = new Point(50, 80);
-                Point locspeed = new Point(50, 120);
                 PointF firstLocation = loc;
                 PointF secondLocation = locdriver;
-                PointF thirdLocation = locspeed;
 
                 Bitmap resized = ResizeImage(image, 1280, 720);
                 // The source image is disposed before the file is overwritten. Image.FromFile
