@@ -123,13 +123,13 @@ namespace Project_Insert_Data
                             {
                                 try
                                 {
-                                    string path_ind = path + "\\Video";
-                                    if (Directory.Exists(path_ind))
+                                    string path_video = path + "\\Video";
+                                    if (Directory.Exists(path_video))
                                     {
-                                        path_ind = path_ind + "\\" + textdate;
-                                        if (Directory.Exists(path_ind))
+                                        path_video = path_video + "\\" + textdate;
+                                        if (Directory.Exists(path_video))
                                         {
-                                            DirectoryInfo oDir = new DirectoryInfo(path_ind);
+                                            DirectoryInfo oDir = new DirectoryInfo(path_video);
                                             // First() throws on a folder with no mp4. The catch
                                             // just below handles that, so the image check for this
                                             // device still runs.
@@ -208,7 +208,7 @@ namespace Project_Insert_Data
                         user_sv.closeConnect();
                         sql = "";
                     }
-                    Console.WriteLine($"Wait 20s when end for devices (process_checkNew_File_)");
+                    Console.WriteLine("Wait 20s when end for devices (process_checkNew_File_)");
                     Thread.Sleep(60000);
                 }
                 catch (Exception ex)
@@ -422,7 +422,7 @@ namespace Project_Insert_Data
                             {
                                 listDateimg.Add(DateTime.Now.AddDays(j).ToString("yyyyMMdd"));
                             }
-                            Console.WriteLine($"{i}/{listDevice.Count.ToString()} Process delete imei: {listDevice[i].Imei}");
+                            Console.WriteLine($"{i}/{listDevice.Count} Process delete imei: {listDevice[i].Imei}");
                             path = AppDomain.CurrentDomain.BaseDirectory;
                             path = path + "\\" + listDevice[i].Imei;
                             if (Directory.Exists(path))
