@@ -60,8 +60,8 @@ namespace Project_Insert_Data
                     }
                     string path = AppDomain.CurrentDomain.BaseDirectory;
                     DirectoryInfo di = new DirectoryInfo(path);
-                    DirectoryInfo[] diar = di.GetDirectories();
-                    foreach (DirectoryInfo dri in diar)
+                    DirectoryInfo[] diar1 = di.GetDirectories();
+                    foreach (DirectoryInfo dri in diar1)
                     {
                         // Folders in the base directory are matched to devices by Imei. Source and
                         // UpdateCode are kept. Every other unmatched folder is deleted with all
